@@ -173,6 +173,7 @@ public static class CellSearch
                 var best = candidates
                     .Select(c => (c.Nid1, c.Subframe5, Sum: equalized.Zip(c.Sequence, (z, s) => z * s).Aggregate(Complex.Zero, (u, v) => u + v)))
                     .OrderByDescending(c => c.Sum.Magnitude).First();
+                // The primary signal's useful part starts 13312 Ts into subframe 0 or 5.
                 if (total > 0 && best.Sum.Magnitude >= .5 * total)
                     hits.Add((3 * best.Nid1 + nid2,
                         (t - 13312 * rate / Basic) / rate * 1000 - (best.Subframe5 ? 5 : 0), metric[t], Complex.Conjugate(best.Sum)));
