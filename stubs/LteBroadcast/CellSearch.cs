@@ -58,13 +58,15 @@ public static class CellSearch
         return x.Select(bit => 1 - 2 * bit).ToArray();
     }
 
+    /// <summary>The m-sequences s̃, c̃ and z̃ that the secondary signal is built from.</summary>
+    static readonly int[] s = Sequence(0, 2), c = Sequence(0, 3), z = Sequence(0, 1, 2, 4);
+
     /// <summary>The secondary synchronization signal of N_ID_1 and N_ID_2 in subframe 0 or 5.</summary>
     public static Complex[] Sss(int nid1, int nid2, bool subframe5)
     {
         int q1 = nid1 / 30, q = (nid1 + q1 * (q1 + 1) / 2) / 30, m = nid1 + q * (q + 1) / 2;
         int m0 = m % 31, m1 = (m0 + m / 31 + 1) % 31;
         int a = subframe5 ? m1 : m0, b = subframe5 ? m0 : m1;
-        int[] s = Sequence(0, 2), c = Sequence(0, 3), z = Sequence(0, 1, 2, 4);
         var d = new Complex[62];
         for (int n = 0; n < 31; n++)
         {
