@@ -59,13 +59,13 @@ namespace SDRSharp.LorraNo
                 completion?.TrySetCanceled();
             }
         }
-        internal Task<byte[]> Begin(double hz)
+        internal Task<byte[]> Begin(double sampleRate)
         {
             lock (gate)
             {
                 // A rate of 0 means none has been reported yet. Otherwise the caller's rate must
                 // match the stream's rate, or the buffer length would be wrong.
-                if (rate > 0 && rate != hz)
+                if (rate > 0 && rate != sampleRate)
                     throw
                         new InvalidOperationException(
                             "I/Q rate changed. Retry.");
@@ -73,7 +73,7 @@ namespace SDRSharp.LorraNo
                 // or 1,966,080 bytes. An oversized product throws OverflowException instead of
                 // wrapping.
                 data = new byte[checked(8 * (int)Math.Round(
-                    hz * .12,
+                    sampleRate * .12,
                     MidpointRounding.AwayFromZero))];
                 position = 0;
                 // Continuations run off this thread, so awaiting code never runs inside the lock
