@@ -19,8 +19,7 @@ internal static class ResultDisplay
                 line = line[5..];
             }
             // A run of three spaces separates fields, and each field becomes its own output line.
-            var segments = line.Split("   ");
-            foreach (var segment in segments)
+            foreach (var segment in line.Split("   "))
             {
                 var translated = segment
                     .Replace("into snapshot (mod 10 ms)", "（取得開始から、10 ms周期） / into snapshot (mod 10 ms)");
